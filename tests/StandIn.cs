@@ -1,0 +1,76 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net.Sockets;
+using System.Threading;
+
+namespace LannoRel.Modbus.Tests
+{
+    /// <summary>
+    /// Starts a peer for a test: a stand-in behind a pseudo serial port made by socat,
+    /// or the Modbus stand-in on TCP; stops it when disposed.
+    /// </summary>
+    public sealed class StandIn : IDisposable
+    {
+        private readonly Process _process;
+
+        public string Port { get; private set; }
+
+        private StandIn(string file, string arguments, string port)
+        {
+            Port = port;
+            _process = Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false });
+            for (int i = 0; port != null && i < 100 && !File.Exists(port); i++) Thread.Sleep(50);
+        }
+
+        /// <summary>
+        /// A pseudo serial port at port whose other end is the given socat address.
+        /// </summary>
+        public static StandIn Serial(string port, string peer)
+        {
+            return new StandIn("socat", "pty,raw,echo=0,link=" + port + " \"" + peer + "\"", port);
+        }
+
+        /// <summary>
+        /// The Modbus device stand-in on a pseudo serial port in the temp folder.
+        /// </summary>
+        public static StandIn ModbusRtu(string options)
+        {
+            return Serial(Path.Combine(Path.GetTempPath(), "lannorel-mb-" + Guid.NewGuid().ToString("N")),
+                "EXEC:mono " + Exe("ModbusDevice.exe") + " " + options + " rtu");
+        }
+
+        /// <summary>
+        /// The Modbus device stand-in on 127.0.0.1:tcpPort, started once it accepts.
+        /// </summary>
+        public static StandIn ModbusTcp(int tcpPort)
+        {
+            StandIn standIn = new StandIn("mono", Exe("ModbusDevice.exe") + " tcp " + tcpPort, null);
+            for (int i = 0; i < 100; i++)
+            {
+                try
+                {
+                    new TcpClient("127.0.0.1", tcpPort).Close();
+                    break;
+                }
+                catch (SocketException)
+                {
+                    Thread.Sleep(50);
+                }
+            }
+            return standIn;
+        }
+
+        public static string Exe(string name)
+        {
+            return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name);
+        }
+
+        public void Dispose()
+        {
+            _process.Kill();
+            _process.WaitForExit();
+            if (Port != null) File.Delete(Port);
+        }
+    }
+}
