@@ -13,22 +13,30 @@ namespace LannoRel.Modbus.Tests
     public sealed class StandIn : IDisposable
     {
         private readonly Process _process;
+        private readonly Func<bool> _running;
 
         public string Port { get; private set; }
 
-        private StandIn(string file, string arguments, string port)
+        private StandIn(string file, string arguments, string port, Func<bool> running)
         {
             Port = port;
+            _running = running;
             _process = Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false });
-            for (int i = 0; port != null && i < 100 && !File.Exists(port); i++) Thread.Sleep(50);
+            WaitFor(running ?? (() => File.Exists(port)), true);
+        }
+
+        private static void WaitFor(Func<bool> running, bool state)
+        {
+            for (int i = 0; i < 100 && running() != state; i++) Thread.Sleep(50);
         }
 
         /// <summary>
-        /// A pseudo serial port at port whose other end is the given socat address.
+        /// A pseudo serial port at port whose other end is the given socat address;
+        /// running, when given, tells when the peer is up, and down again after it is stopped.
         /// </summary>
-        public static StandIn Serial(string port, string peer)
+        public static StandIn Serial(string port, string peer, Func<bool> running = null)
         {
-            return new StandIn("socat", "pty,raw,echo=0,link=" + port + " \"" + peer + "\"", port);
+            return new StandIn("socat", "pty,raw,echo=0,link=" + port + " \"" + peer + "\"", port, running);
         }
 
         /// <summary>
@@ -41,24 +49,22 @@ namespace LannoRel.Modbus.Tests
         }
 
         /// <summary>
-        /// The Modbus device stand-in on 127.0.0.1:tcpPort, started once it accepts.
+        /// The Modbus device stand-in on 127.0.0.1:tcpPort, up while it accepts.
         /// </summary>
         public static StandIn ModbusTcp(int tcpPort)
         {
-            StandIn standIn = new StandIn("mono", Exe("ModbusDevice.exe") + " tcp " + tcpPort, null);
-            for (int i = 0; i < 100; i++)
+            return new StandIn("mono", Exe("ModbusDevice.exe") + " tcp " + tcpPort, null, () =>
             {
                 try
                 {
                     new TcpClient("127.0.0.1", tcpPort).Close();
-                    break;
+                    return true;
                 }
                 catch (SocketException)
                 {
-                    Thread.Sleep(50);
+                    return false;
                 }
-            }
-            return standIn;
+            });
         }
 
         public static string Exe(string name)
@@ -70,6 +76,7 @@ namespace LannoRel.Modbus.Tests
         {
             _process.Kill();
             _process.WaitForExit();
+            if (_running != null) WaitFor(_running, false);
             if (Port != null) File.Delete(Port);
         }
     }
