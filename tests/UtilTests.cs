@@ -50,6 +50,8 @@ namespace LannoRel.Modbus.Tests
             Assert.Equal(-12.625f, TypeConvert.UShorts2Float(f[0], f[1]));
             Assert.Equal(0x0102030405060708UL, TypeConvert.BytesToUInt64(TypeConvert.UInt64ToBytes(0x0102030405060708UL), 0));
             Assert.Throws<NotSupportedException>(() => TypeConvert.ConvertBytes2Ushorts(new byte[3]));
+            Assert.Equal("1" + new string('0', 30) + "1", TypeConvert.ToBinaryString(0x80000001u));
+            Assert.Equal("00000101", TypeConvert.ToBinaryString((byte)5));
         }
     }
 }
