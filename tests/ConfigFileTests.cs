@@ -27,6 +27,7 @@ namespace LannoRel.Modbus.Tests
                 Assert.Equal(3000, master.ResponseTimeoutConfig);
                 Assert.Equal(500, master.ResponseTimeoutSearch);
                 Assert.Equal(900, master.ResponseTimeoutReadWrite);
+                Assert.IsType<MBRTUTransport>(master.RtuTransport);
             }
             finally
             {

@@ -163,20 +163,20 @@ namespace LannoRel.Modbus.Tests
         [Fact]
         public void HashAndCrcBlockAreComputedFromTheRegistersReadAndWritten()
         {
-            using (StandIn device = StandIn.ModbusRtu("--address 192"))
+            using (StandIn device = StandIn.ModbusRtu("--address 5"))
             {
                 MBMaster master = Master(device);
                 ushort[] values = Enumerable.Range(1, 62).Select(i => (ushort)(i * 977)).ToArray();
-                master.WriteMultipleRegisters(0xC0, 0x0200, values.Take(31).ToArray());
-                master.WriteMultipleRegisters(0xC0, 0x0200 + 31, values.Skip(31).ToArray());
+                master.WriteMultipleRegisters(5, 0x0200, values.Take(31).ToArray());
+                master.WriteMultipleRegisters(5, 0x0200 + 31, values.Skip(31).ToArray());
 
                 uint hash = new ushort[] { values[0], values[1], values[10], values[11] }.Aggregate(0u, (crc, v) => ModbusUtil.CalcEepromArea(v, crc));
-                Assert.Equal(hash, master.UpdateHashValue(0xC0, 1, new ushort[] { 0x0200, 0x020A }, 0x0300));
-                Assert.Equal(TypeConvert.UInt32ToShort(hash), master.ReadInputRegisters(0xC0, 0x0300, 2));
+                Assert.Equal(hash, master.UpdateHashValue(5, 1, new ushort[] { 0x0200, 0x020A }, 0x0300));
+                Assert.Equal(TypeConvert.UInt32ToShort(hash), master.ReadInputRegisters(5, 0x0300, 2));
 
                 uint crcBlock = values.Aggregate(0u, (crc, v) => ModbusUtil.CalcEepromArea(v, crc));
-                Assert.Equal(crcBlock, master.UpdateCrcBlock(0xC0, 0x0200, 0x0310));
-                Assert.Equal(TypeConvert.UInt32ToShort(crcBlock), master.ReadInputRegisters(0xC0, 0x0310, 2));
+                Assert.Equal(crcBlock, master.UpdateCrcBlock(5, 0x0200, 0x0310));
+                Assert.Equal(TypeConvert.UInt32ToShort(crcBlock), master.ReadInputRegisters(5, 0x0310, 2));
                 master.ClosePort();
             }
         }
@@ -230,6 +230,7 @@ namespace LannoRel.Modbus.Tests
                 master.WriteMultipleRegisters(1, 0x0040, new ushort[] { 11, 22 });
                 master.WriteSingleRegisters(1, 0x0042, 33);
                 Assert.Equal(new ushort[] { 11, 22, 33 }, master.ReadInputRegisters(1, 0x0040, 3));
+                Assert.Equal(new byte[] { 1, 0x2B, 0x0E, 1, 1, 0, 0, 1, 2, 3, (byte)'1', (byte)'.', (byte)'0' }, master.ReadDeviceIdentification(1, 1, 2));
                 master.Dispose();
             }
             string log = File.ReadAllText(Path.Combine(Path.GetTempPath(), "LannoRel.ModbusLib.log"));

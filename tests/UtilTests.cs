@@ -47,7 +47,7 @@ namespace LannoRel.Modbus.Tests
         {
             Assert.Equal(0x12345678u, TypeConvert.ShortsToUInt32(TypeConvert.UInt32ToShort(0x12345678)));
             ushort[] f = TypeConvert.FloatToShort(-12.625f);
-            Assert.Equal(-12.625f, TypeConvert.UShorts2Float(f[0], f[1]));
+            Assert.Equal(-12.625f, TypeConvert.UShorts2Float(f[1], f[0]));
             Assert.Equal(0x0102030405060708UL, TypeConvert.BytesToUInt64(TypeConvert.UInt64ToBytes(0x0102030405060708UL), 0));
             Assert.Throws<NotSupportedException>(() => TypeConvert.ConvertBytes2Ushorts(new byte[3]));
             Assert.Equal("1" + new string('0', 30) + "1", TypeConvert.ToBinaryString(0x80000001u));

@@ -365,8 +365,8 @@ namespace LannoRel.Modbus
         public UInt32 UpdateCrcBlock(byte slaveId, UInt16 startAddr, UInt16 crcAddr)
         {
 
-            UInt16[] resp1 = ReadInputRegisters(0xC0, startAddr, 31);
-            UInt16[] resp2 = ReadInputRegisters(0xC0, (UInt16)(startAddr + 31), 31);
+            UInt16[] resp1 = ReadInputRegisters(slaveId, startAddr, 31);
+            UInt16[] resp2 = ReadInputRegisters(slaveId, (UInt16)(startAddr + 31), 31);
             UInt32 CRC = 0;
 
             for (int i = 0; i < resp1.Length; i++)

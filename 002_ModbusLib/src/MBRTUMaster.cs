@@ -8,7 +8,7 @@ namespace LannoRel.Modbus
 
         readonly MBTransport _rtuTransport;
         public MBRTUMaster()
-            : base(new MBRTUTransport())
+            : this(new MBRTUTransport())
         {
         }
 

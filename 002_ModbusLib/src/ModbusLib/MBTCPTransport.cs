@@ -118,12 +118,13 @@ namespace LannoRel.Modbus {
         public override bool ReceiveFrameObjects(Message modbusmessage) {
             modbusmessage.Buffer = null;
 
-            byte[] msg1 = Read(5);
+            Read(6); // MBAP header
+            byte[] msg1 = Read(3);
             if (msg1[1] > 128) {
                 throw new ModbusErrorResponseException(msg1[2]);
             }
 
-            msg1 = CollectionUtil.Combine(msg1, Read(3));
+            msg1 = CollectionUtil.Combine(msg1, Read(5));
             modbusmessage.Buffer = msg1;
             byte objcnt = msg1[7];
             int i;
@@ -135,17 +136,8 @@ namespace LannoRel.Modbus {
                 msg1 = CollectionUtil.Combine(msg1, msgArr);
                 msg1 = CollectionUtil.Combine(msg1, msgData);
             }
-            msgArr = Read(2);
-            byte[] msgCrc = CollectionUtil.Combine(msg1, msgArr);
             modbusmessage.Buffer = msg1;
-
-            bool bRet = ModbusUtil.CheckCrc(msgCrc);
-            if (bRet) {
-                byte[] msg = new byte[msgCrc.Length - 2];
-                Array.Copy(msgCrc, msg, msgCrc.Length - 2);
-                modbusmessage.Buffer = msg;
-                return true;
-            } else throw new ModbusCrcException();
+            return true;
         }
 
         /// <summary>

@@ -45,10 +45,10 @@ namespace LannoRel.Modbus
         public static float UShorts2Float(UInt16 usHi, UInt16 usLo) {
             float fRetVal;
             byte[] bytes = new byte[4];
-            bytes[0] = (byte)(usHi & 0xFF);
-            bytes[1] = (byte)((usHi >> 8) & 0xFF);
-            bytes[2] = (byte)(usLo & 0xFF);
-            bytes[3] = (byte)((usLo >> 8) & 0xFF);
+            bytes[0] = (byte)(usLo & 0xFF);
+            bytes[1] = (byte)((usLo >> 8) & 0xFF);
+            bytes[2] = (byte)(usHi & 0xFF);
+            bytes[3] = (byte)((usHi >> 8) & 0xFF);
             fRetVal = BitConverter.ToSingle(bytes, 0);
             return fRetVal;
         }
