@@ -100,6 +100,7 @@ namespace LannoRel.Modbus.Tests
 
                 Assert.Null(nfc.TWN4_ReadSingleBlock(44, 3, ref fail));
                 Assert.True(fail);
+                Assert.False(nfc.TWN4_WriteSingleBlock(44, 3, new byte[] { 9, 9, 9, 9 }));
                 nfc.TWN4_USBDisconnect();
             }
         }

@@ -299,6 +299,10 @@ namespace TWN4_NFC_Reader
                   return false;
               }
           }
+          else
+          {
+              return false;
+          }
      
           LEDOff(LED_TYPE.LED_RED);
           return true;
