@@ -19,7 +19,7 @@ namespace LannoRel.Examples
                 Rtu(args[1], byte.Parse(args[2]));
             else if (args.Length == 4 && args[0] == "tcp")
                 Tcp(args[1], int.Parse(args[2]), byte.Parse(args[3]));
-            else if (args.Length <= 2 && args[0] == "nfc")
+            else if (args.Length >= 1 && args.Length <= 2 && args[0] == "nfc")
                 Nfc(args.Length == 2 ? int.Parse(args[1]) : 0);
             else
                 Console.WriteLine("usage: Example.exe rtu PORT SLAVE | tcp HOST PORT SLAVE | nfc [PORTNUMBER]");
