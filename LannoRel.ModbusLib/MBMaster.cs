@@ -25,7 +25,7 @@ namespace LannoRel.Modbus
         private double _responseTimeoutConfig = DEFAULT_RESPONSE_TIMEOUT_CONFIG;
         private double _responseTimeoutSearch = DEFAULT_RESPONSE_TIMEOUT_SEARCH;
 
-        #region XmlT Config Parameter
+        #region Xml Config Parameter
         // this is the global config xml file for this project and all dll's and applications
         private const string ATT_NAME_TIMEOUT_READ_WRITE = "TIME_OUT_READ_WRITE";
         private const string ATT_NAME_TIMEOUT_SEARCH = "TIME_OUT_SEARCH";
@@ -113,8 +113,7 @@ namespace LannoRel.Modbus
                 MBRTUTransport serialtransport = Transport as MBRTUTransport;
                 if (serialtransport != null)
                 {
-                    SerialPort m_SP = serialtransport.GetSerialPort();
-                    IsBlueToothPort = IsBlueToothSerialPort(m_SP);
+                    IsBlueToothPort = IsBlueToothSerialPort(serialtransport.GetSerialPort());
                 }
                 else
                 {
@@ -169,7 +168,8 @@ namespace LannoRel.Modbus
                 //
                 // write xml file
                 //
-                XmlDocument exeXmlDoc = new XmlDocument();                exeXmlDoc.CreateXmlDeclaration("1.0", "UTF-8", "yes");
+                XmlDocument exeXmlDoc = new XmlDocument();
+                exeXmlDoc.CreateXmlDeclaration("1.0", "UTF-8", "yes");
                 XmlElement exenode = exeXmlDoc.CreateElement("MODBUS_LIB_CONFIG");
                 exenode.SetAttribute(ATT_NAME_TIMEOUT_CONFIG, ResponseTimeoutConfig.ToString(CultureInfo.InvariantCulture));
                 exenode.SetAttribute(ATT_NAME_TIMEOUT_SEARCH, ResponseTimeoutSearch.ToString(CultureInfo.InvariantCulture));
@@ -191,16 +191,14 @@ namespace LannoRel.Modbus
         {
             string name = port.PortName;
             if (string.IsNullOrEmpty(name)) return false;
-            RegistryKey rk1 = Registry.LocalMachine;
-            RegistryKey rk2 = rk1.OpenSubKey("HARDWARE\\DEVICEMAP\\SERIALCOMM");
-            if (!(null == rk2))
+            RegistryKey serialCommKey = Registry.LocalMachine.OpenSubKey("HARDWARE\\DEVICEMAP\\SERIALCOMM");
+            if (serialCommKey != null)
             {
-                String[] ss = rk2.GetValueNames();
-                foreach (string st in ss)
+                foreach (string valueName in serialCommKey.GetValueNames())
                 {
-                    if (st.ToUpper().IndexOf("USBSER0") > 0)
+                    if (valueName.ToUpper().IndexOf("USBSER0") > 0)
                     {
-                        string comInterface = (string)rk2.GetValue(st);
+                        string comInterface = (string)serialCommKey.GetValue(valueName);
                         if (comInterface.ToUpper().Equals(name.ToUpper()))
                             return true;
                     }
@@ -226,7 +224,7 @@ namespace LannoRel.Modbus
 
         public byte[] TransferRawCommand(byte[] data, double responseTimeout, bool useReadObjects)
         {
-            System.Int32 num = 10;
+            int sleepCount = 10;
 
             ResponseTimeout = responseTimeout;
             Message response = new Message();
@@ -246,18 +244,17 @@ namespace LannoRel.Modbus
                 {
                     try
                     {
-                        bool b;
+                        bool received;
                         if (!useReadObjects)
                         {
-                            b = 
-                                 ReceiveFrame(response);
+                            received = ReceiveFrame(response);
                         }
                         else
                         {
-                            b = ReceiveFrameObjects(response);
+                            received = ReceiveFrameObjects(response);
                         }
 
-                        if (b) break;
+                        if (received) break;
                     }
                     catch (NotImplementedException)
                     {
@@ -275,11 +272,11 @@ namespace LannoRel.Modbus
                         {
                             Thread.Sleep(300);
                         }
-                        num = 10;
-                        while (num > 0)
+                        sleepCount = 10;
+                        while (sleepCount > 0)
                         {
                             Thread.Sleep(10);
-                            num -= 1;
+                            sleepCount -= 1;
                             Application.DoEvents();
                         }
                         Transport.ResetTransferBuffer();
@@ -303,11 +300,11 @@ namespace LannoRel.Modbus
                     {
                         Transport.ReConnect();
 
-                        num = 30;
-                        while (num > 0)
+                        sleepCount = 30;
+                        while (sleepCount > 0)
                         {
                             Thread.Sleep(10);
-                            num -= 1;
+                            sleepCount -= 1;
                             Application.DoEvents();
                         }
 
@@ -394,17 +391,15 @@ namespace LannoRel.Modbus
         public void StopCyclicTransfer(byte slaveAddress)
         {
 
-            UInt16 resetAddr = IFSM_ADDR_SET_IFSM_STATE;
             ushort[] data = { IFSM_STATE_STOP_CYCLIC };
-            WriteMultipleRegisters(slaveAddress, resetAddr, data, ResponseTimeoutConfig);
+            WriteMultipleRegisters(slaveAddress, IFSM_ADDR_SET_IFSM_STATE, data, ResponseTimeoutConfig);
 
         }
         public void StartCyclicTransfer(byte slaveAddress)
         {
 
-            UInt16 resetAddr = IFSM_ADDR_SET_IFSM_STATE;
             ushort[] data = { IFSM_STATE_START_CYCLIC };
-            WriteMultipleRegisters(slaveAddress, resetAddr, data, ResponseTimeoutConfig);
+            WriteMultipleRegisters(slaveAddress, IFSM_ADDR_SET_IFSM_STATE, data, ResponseTimeoutConfig);
 
         }
 
@@ -470,8 +465,7 @@ namespace LannoRel.Modbus
 
             _request.Buffer = new byte[] { slaveAddress, MODBUS_READ_DEVICE_IDENTIFICATION, MODBUS_READ_DEVICE_IDENTIFICATION_SUBFUNCTIONCODE, readDeviceIdCode, objectId };
             _response.Buffer = TransferRawCommand(_request.Buffer, ResponseTimeoutReadWrite, true);
-            byte[] response = _response.Buffer;
-            return response;
+            return _response.Buffer;
         }
 
 
@@ -487,7 +481,7 @@ namespace LannoRel.Modbus
         {
             if (registers.Length > MODBUS_MAX_WRITE_REGISTERS)
             {
-                string s = "Only " + MODBUS_MAX_READ_REGISTERS
+                string s = "Only " + MODBUS_MAX_WRITE_REGISTERS
                     + " Registers allowed to read at once!";
                 throw new ArgumentOutOfRangeException(s);
             }
@@ -555,7 +549,7 @@ namespace LannoRel.Modbus
 
             byte[] requestData = new byte[6];
             requestData[0] = slaveAddress;
-            requestData[1] = (byte)MODBUS_WRITE_SINGLE_REGISTERS;
+            requestData[1] = MODBUS_WRITE_SINGLE_REGISTERS;
             requestData[2] = (byte)((startAddress >> 8) & 0xFF);
             requestData[3] = (byte)(startAddress & 0xFF);
             requestData[4] = (byte)((register >> 8) & 0xFF);
@@ -638,8 +632,7 @@ namespace LannoRel.Modbus
             byte[] rawDeviceIdentifier = null;
             DeviceIdentifier deviceIdentifier = null;
 
-            DateTime time = DateTime.Now;
-            long start = time.Ticks; // in ticks
+            long start = DateTime.Now.Ticks; // in ticks
             long end = start + (scanTimeMsec * 10000);
 
             while (rawDeviceIdentifier == null && DateTime.Now.Ticks < end)
@@ -836,7 +829,7 @@ namespace LannoRel.Modbus
             {
                 throw new Exception("Function code error!" + BitConverter.ToString(response));
             }
-            if (response[2] != (byte)0x00)
+            if (response[2] != 0x00)
             {
                 throw new Exception("Subfunction code error!");
             }

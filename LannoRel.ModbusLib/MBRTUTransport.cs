@@ -39,7 +39,7 @@ namespace LannoRel.Modbus {
                     _port.DataReceived += new SerialDataReceivedEventHandler(sp_DataReceived);
                     _port.Open();
                     if (_port.BaseStream != null)
-                        System.GC.SuppressFinalize(_port.BaseStream);
+                        GC.SuppressFinalize(_port.BaseStream);
                 }
             } catch (IOException) {
                 throw;
@@ -158,7 +158,7 @@ namespace LannoRel.Modbus {
                 Write2Log("ReceiveFrame End: Port bytes to read. " + _port.BytesToRead + "   bytes to write: " + _port.BytesToWrite);
             if (bRet) {
                 byte[] msg = new byte[buff.Length - 2];
-                System.Array.Copy(buff, msg, buff.Length - 2);
+                Array.Copy(buff, msg, buff.Length - 2);
                 modbusmessage.Buffer = msg;
                 try {
                     if (msg.Length > 5 && _request.Buffer.Length > 2) {
@@ -233,8 +233,8 @@ namespace LannoRel.Modbus {
                 throw new ResponseTimeoutException();
             }
 
-            int olen = _port.Read(buffer, 0, count);
-            if (olen < count) {
+            int readCount = _port.Read(buffer, 0, count);
+            if (readCount < count) {
                 throw new ResponseTimeoutException();
             }
             if (_port != null)
@@ -242,7 +242,7 @@ namespace LannoRel.Modbus {
             return buffer;
         }
 
-        public static new int RequestBytesToRead(byte[] frameStart) {
+        public static int RequestBytesToRead(byte[] frameStart) {
             int count;
 
             byte fc = frameStart[1];

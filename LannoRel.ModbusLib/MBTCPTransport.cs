@@ -184,7 +184,7 @@ namespace LannoRel.Modbus {
             Thread.Sleep(100);
         }
 
-        public static new int RequestBytesToRead(byte[] frameStart) {
+        public static int RequestBytesToRead(byte[] frameStart) {
             int count;
 
             byte fc = frameStart[1];

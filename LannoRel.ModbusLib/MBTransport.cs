@@ -23,7 +23,7 @@ namespace LannoRel.Modbus
                 FileStream filestream = new FileStream(Path.GetTempPath()
                     + fileName + ".log",
                     _bWriteLogWasRun ? FileMode.Append : FileMode.Create);
-                DateTime now = System.DateTime.Now;
+                DateTime now = DateTime.Now;
                 StreamWriter streamWriter = new StreamWriter(filestream);
                 if (!_bWriteLogWasRun)
                 {

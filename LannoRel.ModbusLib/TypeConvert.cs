@@ -26,7 +26,7 @@ namespace LannoRel.Modbus
         {
             byte[] data = BitConverter.GetBytes(floatValue);
             ushort[] sdata = new ushort[2];
-            sdata[0] = (ushort)((ushort)(data[1] << 8) + data[0]);
+            sdata[0] = (ushort)((data[1] << 8) + data[0]);
             sdata[1] = (ushort)((data[3] << 8) + data[2]);
 
             return sdata;
@@ -43,19 +43,16 @@ namespace LannoRel.Modbus
         }
 
         public static float UShorts2Float(UInt16 usHi, UInt16 usLo) {
-            float fRetVal;
             byte[] bytes = new byte[4];
             bytes[0] = (byte)(usLo & 0xFF);
             bytes[1] = (byte)((usLo >> 8) & 0xFF);
             bytes[2] = (byte)(usHi & 0xFF);
             bytes[3] = (byte)((usHi >> 8) & 0xFF);
-            fRetVal = BitConverter.ToSingle(bytes, 0);
-            return fRetVal;
+            return BitConverter.ToSingle(bytes, 0);
         }
 
         public static float UInt322Float(uint v) {
-            float f = BitConverter.ToSingle(BitConverter.GetBytes(v), 0);
-            return f;
+            return BitConverter.ToSingle(BitConverter.GetBytes(v), 0);
         }
 
         public static ushort[] ConvertBytes2Ushorts(byte[] bytes)
