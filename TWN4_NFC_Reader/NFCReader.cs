@@ -17,14 +17,14 @@ namespace TWN4_NFC_Reader
 
         private static ushort nTagType = 0;
         private static ushort nICReference =0;
-        private bool ISConnected{get;set;}
+        private bool IsConnected{get;set;}
         private static SerialPort TWNPort;
 
 
         public int TWN4_USBconnect()
         {
             
-            string PortName=PortName = GetTWNPortName(0);
+            string PortName = GetTWNPortName(0);
 
             try
             {
@@ -32,17 +32,16 @@ namespace TWN4_NFC_Reader
                 {
                     TWNPort = new SerialPort();
                     if (PortName == "") return -1;
-                    System.Threading.Thread.Sleep(100);
+                    Thread.Sleep(100);
                     ConnectTWN4(PortName, TWNPort);
                 }
                 else
                 {
                  
                     if (TWNPort.IsOpen) TWNPort.Close(); 
-                    TWNPort = null;
                     TWNPort = new SerialPort();
                     if (PortName== "") return -1;
-                    System.Threading.Thread.Sleep(100);
+                    Thread.Sleep(100);
                     ConnectTWN4(PortName, TWNPort);
                 }
 
@@ -52,7 +51,7 @@ namespace TWN4_NFC_Reader
                 return 0;
             }
             
-            catch(Exception e)
+            catch(Exception)
             {
                 TWNPort.Close();
                 return -1;
@@ -63,7 +62,7 @@ namespace TWN4_NFC_Reader
         public int TWN4_USBconnectPortNo(int nPortNo)
         {
 
-            string PortName = PortName = GetTWNPortName(nPortNo);
+            string PortName = GetTWNPortName(nPortNo);
 
             try
             {
@@ -71,17 +70,16 @@ namespace TWN4_NFC_Reader
                 {
                     TWNPort = new SerialPort();
                     if (PortName == "") return -1;
-                    System.Threading.Thread.Sleep(100);
+                    Thread.Sleep(100);
                     ConnectTWN4(PortName, TWNPort);
                 }
                 else
                 {
 
                     if (TWNPort.IsOpen) TWNPort.Close();
-                    TWNPort = null;
                     TWNPort = new SerialPort();
                     if (PortName == "") return -1;
-                    System.Threading.Thread.Sleep(100);
+                    Thread.Sleep(100);
                     ConnectTWN4(PortName, TWNPort);
                 }
 
@@ -91,7 +89,7 @@ namespace TWN4_NFC_Reader
                 return 0;
             }
 
-            catch (Exception e)
+            catch (Exception)
             {
                 TWNPort.Close();
                 return -1;
@@ -112,7 +110,6 @@ namespace TWN4_NFC_Reader
 
         public byte[] TWN4_GetUID()
         {
-          byte[] bRES=null;
           byte[] CMD = {0x0D  ,0x01};
           byte[] ExpectedRES = { 0x00, 0x01};
             
@@ -123,9 +120,7 @@ namespace TWN4_NFC_Reader
                 return null;
             }
 
-             bRES = GetSegmentFromByteArray(Result, 2, Result.Length -2);
-
-             return bRES;
+             return GetSegmentFromByteArray(Result, 2, Result.Length -2);
       }
 
       public byte[] TWN4_ReadSingleBlock(ushort BlockNr ,ushort TagType,ref bool fail)
@@ -383,18 +378,17 @@ namespace TWN4_NFC_Reader
             byte[] CMD = { 0x04 ,0x00,0x00,0x00,0x00};
             byte[] CMD_Solid = { 0x04 ,0x02,0x00};
             byte[] CMD_Blink = { 0x04,0x05,0x00,0x64,0x00,0x64,0x00 }; 
-            byte[] ExpectedRES = { 0x00,0x01 }; //bareTWN response
             CMD[2] = (byte) LED;
             CMD_Solid[2] = (byte) LED;
             CMD_Blink[2] = (byte) LED;
-            byte[] Result = DoTXRX(CMD);
+            DoTXRX(CMD);
             if (Blink)
             {
-                Result = DoTXRX(CMD_Blink);
+                DoTXRX(CMD_Blink);
             }
             else
             {
-                Result = DoTXRX(CMD_Solid);
+                DoTXRX(CMD_Solid);
             }
         }
 
@@ -404,7 +398,7 @@ namespace TWN4_NFC_Reader
             byte[] CMD = { 0x04, 0x03, 0x00 };
             CMD[2] = (byte)LED;
                             
-            byte[] Result = DoTXRX(CMD);
+            DoTXRX(CMD);
         }
 
 
@@ -482,19 +476,19 @@ namespace TWN4_NFC_Reader
             return PortName;
         }
 
-        private void ConnectTWN4(string PortName, SerialPort TWNPort)
+        private void ConnectTWN4(string PortName, SerialPort Port)
         {
 
-            TWNPort.PortName = PortName;
-            TWNPort.BaudRate = 115200;
-            TWNPort.DataBits = 8;
-            TWNPort.StopBits = StopBits.One;
-            TWNPort.Parity = Parity.None;
-            TWNPort.ReadTimeout = 2000;
-            TWNPort.WriteTimeout = 2000;
-            TWNPort.NewLine = "\r";
-            TWNPort.Disposed += delegate { TWNPort = null; };
-            if (!TWNPort.IsOpen) TWNPort.Open();
+            Port.PortName = PortName;
+            Port.BaudRate = 115200;
+            Port.DataBits = 8;
+            Port.StopBits = StopBits.One;
+            Port.Parity = Parity.None;
+            Port.ReadTimeout = 2000;
+            Port.WriteTimeout = 2000;
+            Port.NewLine = "\r";
+            Port.Disposed += delegate { Port = null; };
+            if (!Port.IsOpen) Port.Open();
         }
 
         private byte[] DoTXRX(byte[] CMD)
