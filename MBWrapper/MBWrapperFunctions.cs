@@ -73,7 +73,7 @@ namespace MBWrapper
         }
 
         /// <summary>
-        /// Function Code 17 SubCommand 9
+        /// Function Code 0x45 SubCommand 0x22
         /// </summary>
         public void StartConfiguration(byte slaveAddress,byte area,ushort pin)
         {
@@ -81,7 +81,7 @@ namespace MBWrapper
         }
 
         /// <summary>
-        /// Function Code 17 SubCommand A
+        /// Function Code 0x45 SubCommand 0x23
         /// </summary>
         public void EndConfiguration(byte slaveAddress, byte area,uint hashCode)
         {
@@ -108,7 +108,7 @@ namespace MBWrapper
             return values;
         }
         /// <summary>
-        /// Function Code 43 MEI Type:0E ReadingDeviceIdentifier command
+        /// Function Code 0x42 SubCommand 02 ReadingDeviceIdentifier command
         /// </summary>
         public int[] ReadDeviceIdentifier(byte slaveAddress)
         {
@@ -132,12 +132,11 @@ namespace MBWrapper
         }
 
         /// <summary>
-        /// Function Code 434a
+        /// Command message (Function Code 0x41), answered with 03 'o' 'k'
         /// </summary>
         public byte[] SendCommandMessage(byte slaveAddress,byte functionCode, byte command, byte subCommand)
         {
-            byte[] response = master.SendCommandMessage(slaveAddress, functionCode, command, subCommand);
-            return response;
+            return master.SendCommandMessage(slaveAddress, functionCode, command, subCommand);
         }
 
     }
