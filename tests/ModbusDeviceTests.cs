@@ -11,7 +11,7 @@ using Xunit;
 namespace LannoRel.Modbus.Tests
 {
     /// <summary>
-    /// The ModbusLib and MBWrapper jobs through the real transports against the device stand-in.
+    /// The ModbusLib and MBWrapper calls through the real transports against the device stand-in.
     /// </summary>
     public class ModbusDeviceTests
     {

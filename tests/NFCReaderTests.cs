@@ -8,7 +8,7 @@ using Xunit;
 namespace LannoRel.Modbus.Tests
 {
     /// <summary>
-    /// The TWN4_NFC_Reader jobs through NFCReader against the reader stand-in on COM7 in the working folder.
+    /// NFCReader connecting, searching, reading and writing against the reader stand-in on COM7 in the working folder.
     /// </summary>
     public class NFCReaderTests
     {

@@ -7,7 +7,7 @@ using Xunit;
 namespace LannoRel.Modbus.Tests
 {
     /// <summary>
-    /// The checksums, the device identifier and the conversions the jobs rest on.
+    /// The checksums, the device identifier and the conversions the Modbus master rests on.
     /// </summary>
     public class UtilTests
     {
